@@ -20,18 +20,11 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using MelnoLia.AMS;
 using MelnoLia.DynamicForms.Abstractions;
-using MelnoLia.DynamicForms.Configuration;
 using MelnoLia.DynamicForms.Controllers;
 using MelnoLia.DynamicForms.Data;
-using MelnoLia.DynamicForms.Data.BackgroundJobs;
 using MelnoLia.DynamicForms.Data.Entities;
-using MelnoLia.DynamicForms.Scripting;
 using MelnoLia.DynamicForms.Services;
-using MelnoLia.DynamicForms.Services.FieldValidation;
-using MelnoLia.DynamicForms.Services.FormActions;
-using MelnoLia.DynamicForms.Services.FormActions.BuiltIns;
 
 namespace MelnoLia.DynamicForms.Controllers;
 

@@ -53,7 +53,7 @@ public sealed class CreateDralaTecTicketHandler : IFormActionHandler
         {
             return FormActionResult.Failed(
                 "CreateDralaTecTicketConfig requires SubjectTemplate + BodyTemplate.",
-                code: "missing-config");
+                errorCode: "missing-config");
         }
 
         // Idempotency check — see class doc.
@@ -64,7 +64,7 @@ public sealed class CreateDralaTecTicketHandler : IFormActionHandler
         {
             return FormActionResult.Success(
                 BuildSuccessOutput(existingId, config),
-                summary: "ticket already created on a prior attempt; idempotent no-op");
+                note: "ticket already created on a prior attempt; idempotent no-op");
         }
 
         var client = _httpClientFactory.CreateClient("DynamicForms.DralaTec");
@@ -74,7 +74,7 @@ public sealed class CreateDralaTecTicketHandler : IFormActionHandler
         {
             return FormActionResult.Failed(
                 "HttpClient 'DynamicForms.DralaTec' has no BaseAddress configured.",
-                code: "handler-not-configured");
+                errorCode: "handler-not-configured");
         }
         // A blank EndpointPath falls back to api/tickets, resolved against the client's
         // BaseAddress.
@@ -109,7 +109,7 @@ public sealed class CreateDralaTecTicketHandler : IFormActionHandler
                 // DralaTec signalled the ticket already exists.
                 return FormActionResult.Success(
                     BuildSuccessOutput(existingId: null, config),
-                    summary: "ticket already existed upstream (HTTP 409); idempotent no-op");
+                    note: "ticket already existed upstream (HTTP 409); idempotent no-op");
             }
 
             if (!response.IsSuccessStatusCode)
@@ -119,7 +119,7 @@ public sealed class CreateDralaTecTicketHandler : IFormActionHandler
                 var detail = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
                 return FormActionResult.Failed(
                     $"DralaTec ticket POST failed with HTTP {(int)response.StatusCode}: {Truncate(detail, 500)}",
-                    code: "upstream-failure");
+                    errorCode: "upstream-failure");
             }
 
             var created = await response.Content.ReadFromJsonAsync<TicketCreatedResponse>(cancellationToken).ConfigureAwait(false);
@@ -134,7 +134,7 @@ public sealed class CreateDralaTecTicketHandler : IFormActionHandler
 
             return FormActionResult.Success(
                 BuildSuccessOutput(dralaTecTicketId, config),
-                summary: dralaTecTicketId is not null
+                note: dralaTecTicketId is not null
                     ? $"ticket {dralaTecTicketId} created"
                     : "ticket created (id not returned)");
         }
@@ -145,7 +145,7 @@ public sealed class CreateDralaTecTicketHandler : IFormActionHandler
                 path, context.Submission.Id);
             // Cancellation and JSON parse errors also land here. The exception type name becomes
             // the failure code.
-            return FormActionResult.Failed(ex.Message, code: ex.GetType().Name);
+            return FormActionResult.Failed(ex.Message, errorCode: ex.GetType().Name);
         }
     }
 

@@ -93,7 +93,7 @@ public sealed class SetSubmissionStatusHandler : IFormActionHandler
             string.IsNullOrEmpty(interpolated)
                 ? "set by handler set-submission-status"
                 : interpolated,
-            metadata: null,
+            payloadJson: null,
             cancellationToken: cancellationToken).ConfigureAwait(false);
 
         _logger.LogInformation(

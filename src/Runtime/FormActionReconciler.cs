@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using MelnoLia.DynamicForms.Abstractions;
 using MelnoLia.DynamicForms.Data;
 using MelnoLia.DynamicForms.Data.Entities;
 using MelnoLia.DynamicForms.Services;

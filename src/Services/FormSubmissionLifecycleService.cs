@@ -50,7 +50,7 @@ public sealed class FormSubmissionLifecycleService : IFormSubmissionLifecycleSer
         Guid submissionId, string? actorUserId, string? note, CancellationToken cancellationToken) =>
         TransitionAsync(
             submissionId,
-            allowedFrom: new[] { FormSubmissionStatus.Submitted, FormSubmissionStatus.InReview },
+            allowedFrom: new[] { FormSubmissionStatus.Submitted, FormSubmissionStatus.UnderReview },
             target: FormSubmissionStatus.Approved,
             trigger: FormActionTrigger.Approve,
             actorUserId: actorUserId,
@@ -63,7 +63,7 @@ public sealed class FormSubmissionLifecycleService : IFormSubmissionLifecycleSer
         Guid submissionId, string? actorUserId, string? note, CancellationToken cancellationToken) =>
         TransitionAsync(
             submissionId,
-            allowedFrom: new[] { FormSubmissionStatus.Submitted, FormSubmissionStatus.InReview },
+            allowedFrom: new[] { FormSubmissionStatus.Submitted, FormSubmissionStatus.UnderReview },
             target: FormSubmissionStatus.Rejected,
             trigger: FormActionTrigger.Reject,
             actorUserId: actorUserId,
