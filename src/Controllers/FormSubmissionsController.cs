@@ -80,6 +80,34 @@ public sealed class FormSubmissionsController : ControllerBase
     }
 
     /// <summary>
+    /// Lists the action execution rows of a submission, oldest first. <c>404</c> when the
+    /// submission is missing or not visible to the current tenant.
+    /// </summary>
+    [HttpGet("{id:guid}/executions")]
+    public async Task<ActionResult<IReadOnlyList<FormActionExecutionDto>>> ListExecutions(
+        Guid id,
+        CancellationToken cancellationToken)
+    {
+        bool visible = await _db.FormSubmissions
+            .AnyAsync(s => s.Id == id, cancellationToken)
+            .ConfigureAwait(false);
+        if (!visible)
+        {
+            return NotFound();
+        }
+
+        List<FormActionExecution> rows = await _db.FormActionExecutions
+            .Where(e => e.SubmissionId == id)
+            .OrderBy(e => e.StartedAt)
+            .ThenBy(e => e.AttemptNumber)
+            .AsNoTracking()
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        return Ok(rows.Select(FormDtoMappers.ToDto).ToList());
+    }
+
+    /// <summary>
     /// Creates a new submission (status <c>Draft</c>). Field values keyed by
     /// <c>FormFieldDefinition.Key</c>; unknown keys are ignored.
     /// </summary>
