@@ -75,15 +75,13 @@ public sealed class CSharpScriptHandler : IFormActionHandler
         try
         {
             // Run on the pool so a script that never yields still leaves this call at the timeout.
-            using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            timeoutCts.CancelAfter(timeout);
-            var state = await Task.Run(() => script.RunAsync(globals, timeoutCts.Token), timeoutCts.Token)
+            var state = await Task.Run(() => script.RunAsync(globals, cancellationToken), cancellationToken)
                 .WaitAsync(timeout, cancellationToken)
                 .ConfigureAwait(false);
             var output = state.ReturnValue is null ? null : JsonSerializer.Serialize(state.ReturnValue);
             return FormActionResult.Success(output, $"script {config.DisplayName ?? "csharp-script"} ran");
         }
-        catch (Exception ex) when (ex is TimeoutException or OperationCanceledException && !cancellationToken.IsCancellationRequested)
+        catch (TimeoutException)
         {
             return FormActionResult.Failed($"Script ran past its {timeout.TotalMilliseconds} ms budget.", errorCode: "timeout");
         }

@@ -56,12 +56,12 @@ public sealed class GrantAppMembershipHandler : IFormActionHandler
         }
 
         var path = string.IsNullOrWhiteSpace(config.EndpointPath) ? DefaultPath : config.EndpointPath!;
-        var output = JsonSerializer.Serialize(new { user_id = userId, app_id = appId, role = config.Role });
+        var body = new { user_id = userId, app_id = appId, role = config.Role };
+        var output = JsonSerializer.Serialize(body);
 
         try
         {
-            using var response = await http.PostAsJsonAsync(
-                path, new { user_id = userId, app_id = appId, role = config.Role }, cancellationToken).ConfigureAwait(false);
+            using var response = await http.PostAsJsonAsync(path, body, cancellationToken).ConfigureAwait(false);
 
             // 409 Conflict: the user already holds a membership of this app.
             if (response.StatusCode == HttpStatusCode.Conflict)

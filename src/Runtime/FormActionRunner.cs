@@ -118,12 +118,9 @@ public sealed class FormActionRunner : IFormActionRunner
         }
         else
         {
-            var formAction = await _db.FormActions
-                .FirstOrDefaultAsync(a => a.Id == previous.FormActionId, cancellationToken)
-                .ConfigureAwait(false);
-            action = formAction is null
-                ? new FormActionDto { HandlerKey = previous.HandlerKey, Trigger = previous.Trigger }
-                : FormDtoMappers.ToDto(formAction);
+            action = FormDtoMappers.ToDto(await _db.FormActions
+                .FirstAsync(a => a.Id == previous.FormActionId, cancellationToken)
+                .ConfigureAwait(false));
         }
 
         var row = await RunAttemptAsync(submission, action, customAction, actorUserId: null, "retry", cancellationToken)
@@ -190,7 +187,7 @@ public sealed class FormActionRunner : IFormActionRunner
         {
             TenantId = submission.TenantId,
             SubmissionId = submission.Id,
-            FormActionId = customAction is null && action.Id != Guid.Empty ? action.Id : null,
+            FormActionId = customAction is null ? action.Id : null,
             FormCustomActionId = customAction?.Id,
             CustomActionKey = customAction?.Key ?? string.Empty,
             HandlerKey = action.HandlerKey,

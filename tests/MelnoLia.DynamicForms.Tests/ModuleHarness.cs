@@ -34,7 +34,7 @@ public sealed class ModuleHarness : IAsyncDisposable
     public FakeUpstream Upstream { get; } = new();
     public RecordingMailSender Mail { get; } = new();
 
-    public static async Task<ModuleHarness> StartAsync(Action<FormActionRuntimeOptions>? options = null)
+    public static async Task<ModuleHarness> StartAsync(Action<FormActionRuntimeOptions>? options = null, Action<IServiceCollection>? configure = null)
     {
         var harness = new ModuleHarness();
         var connection = new NpgsqlConnectionStringBuilder(BaseConnection)
@@ -56,6 +56,7 @@ public sealed class ModuleHarness : IAsyncDisposable
                 .ConfigurePrimaryHttpMessageHandler(() => harness.Upstream);
         }
         services.AddSingleton<IDynamicFormsEmailSender>(harness.Mail);
+        configure?.Invoke(services);
         harness.Services = services.BuildServiceProvider();
 
         using var scope = harness.Services.CreateScope();

@@ -1,6 +1,7 @@
 using System.Security.Claims;
 using MelnoLia.DynamicForms.Abstractions;
 using MelnoLia.DynamicForms.Controllers;
+using MelnoLia.DynamicForms.Extensions;
 using MelnoLia.DynamicForms.Runtime;
 using MelnoLia.DynamicForms.Services;
 using Microsoft.AspNetCore.Http;
@@ -52,6 +53,27 @@ public sealed class RuntimeTests
         Assert.Equal(new[] { "trigger", "retry", "retry" }, rows.Select(r => r.Source));
         Assert.Equal(FormActionExecutionStatus.Succeeded, rows[2].Status);
         Assert.All(rows, r => Assert.Equal(form.Actions[0].Id, r.FormActionId));
+    }
+
+    [Fact]
+    public async Task A_handler_that_throws_becomes_a_failed_attempt_and_the_next_action_still_runs()
+    {
+        await using var h = await StartAsync(configure: s => s.AddFormActionHandler<ThrowingHandler>("throws"));
+        var form = await h.CreateFormAsync(TenantA, "throws",
+            new FormActionRequest { HandlerKey = "throws", Trigger = FormActionTrigger.Submit, Order = 1, IsEnabled = true },
+            new FormActionRequest { HandlerKey = "send-email", Trigger = FormActionTrigger.Submit, Order = 2, IsEnabled = true, ConfigJson = """{"To":["a@example.test"],"Subject":"s","Body":"b"}""" });
+        var submission = await h.CreateSubmissionAsync(TenantA, form.Id);
+
+        Assert.Equal(200, Status(await h.SubmitAsync(TenantA, submission.Id)));
+        var rows = await h.ExecutionsAsync(TenantA, submission.Id);
+        Assert.Equal((FormActionExecutionStatus.Failed, "InvalidOperationException", "handler broke"), (rows[0].Status, rows[0].ErrorCode, rows[0].ErrorMessage));
+        Assert.Equal(FormActionExecutionStatus.Succeeded, rows[1].Status);
+    }
+
+    private sealed class ThrowingHandler : IFormActionHandler
+    {
+        public Task<FormActionResult> ExecuteAsync(FormActionExecutionContext context, CancellationToken cancellationToken) =>
+            throw new InvalidOperationException("handler broke");
     }
 
     [Fact]
