@@ -9,7 +9,6 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
-using Npgsql;
 
 namespace MelnoLia.DynamicForms.Tests;
 
@@ -21,11 +20,7 @@ public sealed class ExampleHostTests
     {
         var key = RandomNumberGenerator.GetBytes(32);
         var tenant = Guid.NewGuid();
-        var connection = new NpgsqlConnectionStringBuilder(
-            Environment.GetEnvironmentVariable("DYNAMICFORMS_TEST_DB") ?? "Host=localhost;Port=5432;Username=postgres;Password=postgres")
-        {
-            Database = "dynamicforms_test_" + Guid.NewGuid().ToString("N"),
-        }.ConnectionString;
+        var connection = ModuleHarness.NewDatabaseConnection();
         await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
             .UseEnvironment("Testing")
             .UseSetting("ConnectionStrings:DefaultConnection", connection)

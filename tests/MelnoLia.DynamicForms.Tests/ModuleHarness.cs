@@ -37,10 +37,7 @@ public sealed class ModuleHarness : IAsyncDisposable
     public static async Task<ModuleHarness> StartAsync(Action<FormActionRuntimeOptions>? options = null, Action<IServiceCollection>? configure = null)
     {
         var harness = new ModuleHarness();
-        var connection = new NpgsqlConnectionStringBuilder(BaseConnection)
-        {
-            Database = "dynamicforms_test_" + Guid.NewGuid().ToString("N"),
-        }.ConnectionString;
+        var connection = NewDatabaseConnection();
         var configuration = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:DefaultConnection"] = connection })
             .Build();
@@ -63,6 +60,10 @@ public sealed class ModuleHarness : IAsyncDisposable
         await scope.ServiceProvider.GetRequiredService<DynamicFormsDbContext>().Database.MigrateAsync();
         return harness;
     }
+
+    /// <summary>A connection string naming a database of its own, created when migrated.</summary>
+    public static string NewDatabaseConnection() =>
+        new NpgsqlConnectionStringBuilder(BaseConnection) { Database = "dynamicforms_test_" + Guid.NewGuid().ToString("N") }.ConnectionString;
 
     public static ClaimsPrincipal User(Guid? tenant, bool superAdmin = false, string sub = "user-1")
     {
