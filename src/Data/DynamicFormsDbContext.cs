@@ -45,11 +45,13 @@ public class DynamicFormsDbContext(
   {
     modelBuilder.HasDefaultSchema("melnolia_dynamicforms");
 
-    // Only these types let rows with a null TenantId through the filter; other tenant-scoped types
-    // stay invisible without a matching tenant or super admin.
+    // These types let rows with a null TenantId (a platform-global form and its parts) through the
+    // filter; other tenant-scoped types stay invisible without a matching tenant or super admin.
     var platformGlobalTypes = new HashSet<Type>
     {
       typeof(FormDefinition),
+      typeof(FormFieldDefinition),
+      typeof(FormAction),
       typeof(FormCustomAction),
     };
 

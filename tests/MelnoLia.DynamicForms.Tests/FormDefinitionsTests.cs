@@ -46,7 +46,12 @@ public sealed class FormDefinitionsTests
     public async Task Platform_global_forms_need_a_super_admin_and_are_read_by_every_tenant()
     {
         await using var h = await StartAsync();
-        var global = new CreateFormDefinitionRequest { Key = "shared", Title = "Shared", IsPlatformGlobal = true, IsActive = true };
+        var global = new CreateFormDefinitionRequest
+        {
+            Key = "shared", Title = "Shared", IsPlatformGlobal = true, IsActive = true,
+            Fields = { new FormFieldDefinitionRequest { Key = "text", Label = "Text", Type = "text" } },
+            Actions = { new FormActionRequest { HandlerKey = "webhook", Trigger = FormActionTrigger.Submit, IsEnabled = true, ConfigJson = """{"Url":"http://receiver.test/hook"}""" } },
+        };
 
         var byTenant = await h.As<FormDefinitionsController, ActionResult<FormDefinitionDto>>(User(TenantA), c => c.Create(global, default));
         Assert.Equal(403, Status(byTenant));
@@ -58,6 +63,13 @@ public sealed class FormDefinitionsTests
         Assert.Contains(listed, d => d.Id == created.Id);
         var tenantOnly = Body(await h.As<FormDefinitionsController, ActionResult<IReadOnlyList<FormDefinitionDto>>>(User(TenantB), c => c.List(false, default)));
         Assert.DoesNotContain(tenantOnly, d => d.Id == created.Id);
+
+        var read = Body(await h.As<FormDefinitionsController, ActionResult<FormDefinitionDto>>(User(TenantB), c => c.GetById(created.Id, default)));
+        Assert.Equal(("text", "webhook"), (Assert.Single(read.Fields).Key, Assert.Single(read.Actions).HandlerKey));
+        var submission = await h.CreateSubmissionAsync(TenantB, created.Id, new() { ["text"] = "love it" });
+        Assert.Equal(("love it", TenantB), (submission.Values["text"], submission.TenantId));
+        await h.SubmitAsync(TenantB, submission.Id);
+        Assert.Single(await h.ExecutionsAsync(TenantB, submission.Id));
 
         var edit = new UpdateFormDefinitionRequest { Title = "Mine now", IsPlatformGlobal = true };
         Assert.Equal(403, Status(await h.As<FormDefinitionsController, ActionResult<FormDefinitionDto>>(User(TenantB), c => c.Update(created.Id, edit, default))));
