@@ -135,9 +135,9 @@ public sealed class FormDefinitionsController : ControllerBase
         }
 
         // Existence is checked before insert, so a duplicate key in the same scope yields 409
-        // instead of a database error. The key is compared as sent, before Trim.
+        // instead of a database error. The key is compared trimmed, as it is stored.
         var exists = await _db.FormDefinitions.AnyAsync(
-            d => d.TenantId == tenantId && d.Key == request.Key, cancellationToken).ConfigureAwait(false);
+            d => d.TenantId == tenantId && d.Key == request.Key.Trim(), cancellationToken).ConfigureAwait(false);
         if (exists)
         {
             return Conflict($"A form definition with key '{request.Key}' already exists in this scope.");
@@ -220,14 +220,47 @@ public sealed class FormDefinitionsController : ControllerBase
             return BadRequest(customActionsError);
         }
 
+        // Changing scope moves the form and its existing children to the TenantId that Create
+        // would give them, with the same tenant-context and duplicate-key checks.
+        if (request.IsPlatformGlobal != entity.IsPlatformGlobal)
+        {
+            var tenantId = request.IsPlatformGlobal ? (Guid?)null : _tenant.CurrentTenantId;
+            if (!request.IsPlatformGlobal && tenantId is null)
+            {
+                return BadRequest("Cannot make a form definition tenant-scoped without a tenant context.");
+            }
+
+            var exists = await _db.FormDefinitions.AnyAsync(
+                d => d.TenantId == tenantId && d.Key == entity.Key, cancellationToken).ConfigureAwait(false);
+            if (exists)
+            {
+                return Conflict($"A form definition with key '{entity.Key}' already exists in this scope.");
+            }
+
+            entity.TenantId = tenantId;
+            foreach (var field in entity.Fields)
+            {
+                field.TenantId = tenantId;
+            }
+
+            foreach (var action in entity.Actions)
+            {
+                action.TenantId = tenantId;
+            }
+
+            foreach (var customAction in entity.CustomActions)
+            {
+                customAction.TenantId = tenantId;
+            }
+        }
+
         // Key is not updatable, so the uniqueness guarantee from Create still holds after edits.
         entity.Title = request.Title.Trim();
         entity.Description = request.Description;
         entity.TitleResourceKey = request.TitleResourceKey;
         entity.TitleOverridesJson = request.TitleOverridesJson;
         entity.IsActive = request.IsActive;
-        // Only the flag is updated here; entity.TenantId and the TenantId of existing children
-        // stay as loaded.
+        // The TenantId was moved with the flag above, so children added below take the new scope.
         entity.IsPlatformGlobal = request.IsPlatformGlobal;
         entity.UpdatedAt = _time.GetUtcNow();
 

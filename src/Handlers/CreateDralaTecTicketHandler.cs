@@ -158,7 +158,7 @@ public sealed class CreateDralaTecTicketHandler : IFormActionHandler
         // Success.
         if (submission is null) return;
 
-        var meta = ParseMetadata(submission.MetadataJson);
+        var meta = HandlerSupport.ParseMetadataObject(submission.MetadataJson);
         // Only a non-empty id is stored, so an empty value never satisfies the idempotency check.
         if (!string.IsNullOrEmpty(ticketId))
         {
@@ -167,7 +167,7 @@ public sealed class CreateDralaTecTicketHandler : IFormActionHandler
         // The submission id is written on every successful POST, whether or not a ticket id came
         // back.
         meta[SubmissionMetadataKey] = submissionId.ToString();
-        submission.MetadataJson = System.Text.Json.JsonSerializer.Serialize(meta);
+        submission.MetadataJson = meta.ToJsonString();
         submission.UpdatedAt = DateTimeOffset.UtcNow;
 
         await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
 namespace MelnoLia.DynamicForms.Handlers;
@@ -29,6 +30,27 @@ public static class HandlerSupport
         catch (JsonException)
         {
             return null;
+        }
+    }
+
+    /// <summary>
+    /// Reads a submission's metadata for a handler to add its keys to, keeping every other entry
+    /// as it was stored. Blank, malformed or non-object metadata gives an empty object.
+    /// </summary>
+    public static JsonObject ParseMetadataObject(string? metadataJson)
+    {
+        if (string.IsNullOrWhiteSpace(metadataJson))
+        {
+            return new JsonObject();
+        }
+
+        try
+        {
+            return JsonNode.Parse(metadataJson) as JsonObject ?? new JsonObject();
+        }
+        catch (JsonException)
+        {
+            return new JsonObject();
         }
     }
 

@@ -166,7 +166,7 @@ public sealed class ProvisionDomainHandler : IFormActionHandler
             return; // submission disappeared mid-flight; nothing to annotate
         }
 
-        var bag = ParseMetadata(submission.MetadataJson);
+        var bag = HandlerSupport.ParseMetadataObject(submission.MetadataJson);
         // A null or empty id from the response leaves any existing id key untouched; only the
         // hostname is always overwritten.
         if (!string.IsNullOrEmpty(domainId))
@@ -175,7 +175,7 @@ public sealed class ProvisionDomainHandler : IFormActionHandler
         }
         bag[HostnameMetadataKey] = hostname;
 
-        submission.MetadataJson = JsonSerializer.Serialize(bag);
+        submission.MetadataJson = bag.ToJsonString();
         submission.UpdatedAt = DateTimeOffset.UtcNow;
         await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
     }
@@ -196,10 +196,9 @@ public sealed class ProvisionDomainHandler : IFormActionHandler
     }
 
     /// <summary>
-    /// Non-string, non-null values are kept as raw JSON text, so a stored 5 reads back as "5" and
-    /// is re-serialised as the string "5". Null values are dropped. Invalid JSON or a non-object
-    /// root yields an empty bag, which both skips the idempotency check and, on write, replaces the
-    /// old contents.
+    /// Non-string, non-null values are kept as raw JSON text, so a stored 5 reads back as "5". Null
+    /// values are dropped. Invalid JSON or a non-object root yields an empty bag, which skips the
+    /// idempotency check; on write it is replaced (see <see cref="HandlerSupport.ParseMetadataObject"/>).
     /// </summary>
     private static Dictionary<string, string> ParseMetadata(string? metadataJson)
     {

@@ -164,7 +164,7 @@ public sealed class ProvisionOAuthClientHandler : IFormActionHandler
             return;
         }
 
-        var bag = ParseMetadata(submission.MetadataJson);
+        var bag = HandlerSupport.ParseMetadataObject(submission.MetadataJson);
         bag[ClientIdMetadataKey] = clientId;
         // An empty secret leaves any previously stored secret key in place instead of clearing it.
         if (!string.IsNullOrEmpty(secret))
@@ -172,7 +172,7 @@ public sealed class ProvisionOAuthClientHandler : IFormActionHandler
             bag[ClientSecretMetadataKey] = secret;
         }
 
-        submission.MetadataJson = JsonSerializer.Serialize(bag);
+        submission.MetadataJson = bag.ToJsonString();
         submission.UpdatedAt = DateTimeOffset.UtcNow;
         await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
     }

@@ -77,12 +77,9 @@ public sealed class SetSubmissionStatusHandler : IFormActionHandler
         submission.Status = target;
         submission.UpdatedAt = _time.GetUtcNow();
 
-        // The status is saved before the audit write; if auditing throws, the exception reaches
-        // the caller with the status already changed, and a retry takes the no-op path and writes
-        // no audit entry.
-        await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-
-        // An empty or missing Note falls back to a fixed handler note in the audit entry.
+        // The audit write comes first: its SaveChanges on the shared context stores the status and
+        // the audit entry in one transaction, so the status is never saved without its entry. An
+        // empty or missing Note falls back to a fixed handler note.
         var interpolated = HandlerSupport.Interpolate(config.Note, context.Submission.Values);
         await _audit.WriteStatusTransitionAsync(
             submission.Id,
@@ -95,6 +92,7 @@ public sealed class SetSubmissionStatusHandler : IFormActionHandler
                 : interpolated,
             payloadJson: null,
             cancellationToken: cancellationToken).ConfigureAwait(false);
+        await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
 
         _logger.LogInformation(
             "DynamicForms: submission {SubmissionId} moved {From} → {To} by handler {Handler}.",

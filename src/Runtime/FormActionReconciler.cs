@@ -110,9 +110,12 @@ public sealed class FormActionReconciler : BackgroundService
         var db = sp.GetRequiredService<DynamicFormsDbContext>();
         var runner = sp.GetRequiredService<IFormActionRunner>();
 
-        // Pull the oldest Failed rows across all tenants, up to the batch size.
+        // Pull the oldest Failed rows across all tenants, up to the batch size. Rows superseded by a
+        // newer attempt or at MaxAttempts are left out here, so they cannot fill every batch.
         var batch = await db.FormActionExecutions
-            .Where(e => e.Status == FormActionExecutionStatus.Failed)
+            .Where(e => e.Status == FormActionExecutionStatus.Failed && e.AttemptNumber < options.MaxAttempts)
+            .Where(e => !db.FormActionExecutions.Any(x =>
+                x.SubmissionId == e.SubmissionId && x.HandlerKey == e.HandlerKey && x.AttemptNumber > e.AttemptNumber))
             .OrderBy(e => e.StartedAt)
             .Take(options.BatchSize)
             .ToListAsync(cancellationToken)

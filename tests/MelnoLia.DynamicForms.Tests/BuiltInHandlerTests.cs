@@ -2,8 +2,12 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using MelnoLia.DynamicForms.Abstractions;
+using MelnoLia.DynamicForms.Data;
+using MelnoLia.DynamicForms.Data.Entities;
 using MelnoLia.DynamicForms.Handlers;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
+using Microsoft.Extensions.DependencyInjection;
 using static MelnoLia.DynamicForms.Tests.ModuleHarness;
 
 namespace MelnoLia.DynamicForms.Tests;
@@ -11,11 +15,11 @@ namespace MelnoLia.DynamicForms.Tests;
 /// <summary>Each bundled handler bound to Submit, run through the lifecycle as the module wires it.</summary>
 public sealed class BuiltInHandlerTests
 {
-    private static async Task<FormActionExecutionDto> RunAsync(ModuleHarness h, string handlerKey, string? configJson, string name = "Ada")
+    private static async Task<FormActionExecutionDto> RunAsync(ModuleHarness h, string handlerKey, string? configJson, string name = "Ada", string? metadataJson = null)
     {
         var form = await h.CreateFormAsync(TenantA, "form-" + Guid.NewGuid().ToString("N"),
             new FormActionRequest { HandlerKey = handlerKey, Trigger = FormActionTrigger.Submit, ConfigJson = configJson, IsEnabled = true });
-        var submission = await h.CreateSubmissionAsync(TenantA, form.Id, new() { ["name"] = name, ["email"] = "ada@example.test" });
+        var submission = await h.CreateSubmissionAsync(TenantA, form.Id, new() { ["name"] = name, ["email"] = "ada@example.test" }, metadataJson);
         await h.SubmitAsync(TenantA, submission.Id);
         return (await h.ExecutionsAsync(TenantA, submission.Id)).Single();
     }
@@ -62,13 +66,16 @@ public sealed class BuiltInHandlerTests
         await using var h = await StartAsync();
         var ticketId = Guid.NewGuid();
         h.Upstream.Respond = _ => FakeUpstream.Json(201, $$"""{"id":"{{ticketId}}"}""");
-        var row = await RunAsync(h, "create-dralatec-ticket", """{"SubjectTemplate":"Access for {{name}}","BodyTemplate":"{{email}}","Priority":"High"}""");
+        var row = await RunAsync(h, "create-dralatec-ticket", """{"SubjectTemplate":"Access for {{name}}","BodyTemplate":"{{email}}","Priority":"High"}""",
+            metadataJson: """{"n":5,"ok":true,"o":{"x":1}}""");
 
         Assert.Equal(FormActionExecutionStatus.Succeeded, row.Status);
         var (request, body) = Assert.Single(h.Upstream.Received);
         Assert.Equal("http://upstream.test/api/tickets", request.RequestUri!.ToString());
         Assert.Equal("Access for Ada", JsonDocument.Parse(body).RootElement.GetProperty("subject").GetString());
-        Assert.Contains(ticketId.ToString(), await MetadataAsync(h, row.SubmissionId));
+        var metadata = await MetadataAsync(h, row.SubmissionId);
+        Assert.Contains(ticketId.ToString(), metadata);
+        Assert.Contains("\"n\":5,\"ok\":true,\"o\":{\"x\":1}", metadata);
 
         h.Upstream.Respond = _ => FakeUpstream.Json(409, "exists");
         var conflict = await RunAsync(h, "create-dralatec-ticket", """{"SubjectTemplate":"s","BodyTemplate":"b"}""");
@@ -80,13 +87,14 @@ public sealed class BuiltInHandlerTests
     {
         await using var h = await StartAsync();
         h.Upstream.Respond = _ => FakeUpstream.Json(201, """{"id":"dom-7"}""");
-        var row = await RunAsync(h, "provision-domain", """{"HostnameTemplate":" {{name}}.Example.TEST ","DisplayNameTemplate":"{{name}}"}""");
+        var row = await RunAsync(h, "provision-domain", """{"HostnameTemplate":" {{name}}.Example.TEST ","DisplayNameTemplate":"{{name}}"}""", metadataJson: """{"n":5}""");
 
         Assert.Equal(FormActionExecutionStatus.Succeeded, row.Status);
         var (request, body) = Assert.Single(h.Upstream.Received);
         Assert.Equal("/api/admin/passport/domains", request.RequestUri!.AbsolutePath);
         Assert.Equal("ada.example.test", JsonDocument.Parse(body).RootElement.GetProperty("hostname").GetString());
         Assert.Contains("dom-7", await MetadataAsync(h, row.SubmissionId));
+        Assert.Contains("\"n\":5", await MetadataAsync(h, row.SubmissionId));
 
         var empty = await RunAsync(h, "provision-domain", """{"HostnameTemplate":"{{missing}}","DisplayNameTemplate":"x"}""");
         Assert.Equal("invalid-config", empty.ErrorCode);
@@ -98,13 +106,15 @@ public sealed class BuiltInHandlerTests
         await using var h = await StartAsync();
         h.Upstream.Respond = _ => FakeUpstream.Json(201, """{"client":{"clientId":"app-ada"},"clientSecret":"shh"}""");
         var row = await RunAsync(h, "provision-oauth-client",
-            """{"ClientIdTemplate":"app-{{name}}","DisplayNameTemplate":"{{name}}","RedirectUris":["https://{{name}}.test/cb"],"GenerateSecret":true}""");
+            """{"ClientIdTemplate":"app-{{name}}","DisplayNameTemplate":"{{name}}","RedirectUris":["https://{{name}}.test/cb"],"GenerateSecret":true}""",
+            metadataJson: """{"n":5}""");
 
         Assert.Equal(FormActionExecutionStatus.Succeeded, row.Status);
         Assert.Equal("/api/admin/passport/sso-clients", h.Upstream.Received.Single().Request.RequestUri!.AbsolutePath);
         Assert.DoesNotContain("shh", row.OutputJson);
         Assert.Contains("\"secret_issued\":true", row.OutputJson);
         Assert.Contains("shh", await MetadataAsync(h, row.SubmissionId));
+        Assert.Contains("\"n\":5", await MetadataAsync(h, row.SubmissionId));
     }
 
     [Fact]
@@ -120,6 +130,22 @@ public sealed class BuiltInHandlerTests
 
         var unknown = await RunAsync(h, "set-submission-status", """{"TargetStatus":"Archived"}""");
         Assert.Equal("invalid-config", unknown.ErrorCode);
+
+        // When the audit entry cannot be saved, the status change is not saved either.
+        await using var failing = await StartAsync(configure: s => s.ConfigureDbContext<DynamicFormsDbContext>(
+            o => o.AddInterceptors(new RefuseAuditEvent("status:completed"))));
+        await Assert.ThrowsAnyAsync<DbUpdateException>(() => RunAsync(failing, "set-submission-status", """{"TargetStatus":"completed"}"""));
+        Assert.Equal(FormSubmissionStatus.Submitted, await failing.Db(db => db.FormSubmissions.IgnoreQueryFilters().Select(s => s.Status).SingleAsync()));
+    }
+
+    /// <summary>Fails every save that would insert an audit event of <paramref name="eventType"/>.</summary>
+    private sealed class RefuseAuditEvent(string eventType) : SaveChangesInterceptor
+    {
+        public override ValueTask<InterceptionResult<int>> SavingChangesAsync(
+            DbContextEventData eventData, InterceptionResult<int> result, CancellationToken cancellationToken = default) =>
+            eventData.Context!.ChangeTracker.Entries<FormSubmissionAuditEvent>().Any(e => e.State == EntityState.Added && e.Entity.EventType == eventType)
+                ? throw new DbUpdateException("audit refused")
+                : base.SavingChangesAsync(eventData, result, cancellationToken);
     }
 
     [Fact]

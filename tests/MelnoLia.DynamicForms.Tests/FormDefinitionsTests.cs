@@ -18,6 +18,9 @@ public sealed class FormDefinitionsTests
         var duplicate = await h.As<FormDefinitionsController, ActionResult<FormDefinitionDto>>(User(TenantA),
             c => c.Create(new CreateFormDefinitionRequest { Key = "access-request", Title = "again" }, default));
         Assert.Equal(409, Status(duplicate));
+        var padded = await h.As<FormDefinitionsController, ActionResult<FormDefinitionDto>>(User(TenantA),
+            c => c.Create(new CreateFormDefinitionRequest { Key = " access-request ", Title = "again" }, default));
+        Assert.Equal(409, Status(padded));
 
         var otherTenant = await h.As<FormDefinitionsController, ActionResult<FormDefinitionDto>>(User(TenantB), c => c.GetById(form.Id, default));
         Assert.Equal(404, Status(otherTenant));
@@ -74,6 +77,20 @@ public sealed class FormDefinitionsTests
         var edit = new UpdateFormDefinitionRequest { Title = "Mine now", IsPlatformGlobal = true };
         Assert.Equal(403, Status(await h.As<FormDefinitionsController, ActionResult<FormDefinitionDto>>(User(TenantB), c => c.Update(created.Id, edit, default))));
         Assert.IsType<ForbidResult>(await h.As<FormDefinitionsController, IActionResult>(User(TenantB), c => c.Delete(created.Id, default)));
+
+        // A super admin moves a tenant's form, with its fields, to the platform scope and back.
+        var scoped = await h.CreateFormAsync(TenantA, "to-share");
+        var share = new UpdateFormDefinitionRequest { Title = "To share", IsPlatformGlobal = true, Fields = { new FormFieldDefinitionRequest { Id = scoped.Fields[0].Id, Key = "name", Label = "Name" } } };
+        Assert.Null(Body(await h.As<FormDefinitionsController, ActionResult<FormDefinitionDto>>(User(TenantA, superAdmin: true), c => c.Update(scoped.Id, share, default))).TenantId);
+        Assert.Single(Body(await h.As<FormDefinitionsController, ActionResult<FormDefinitionDto>>(User(TenantB), c => c.GetById(scoped.Id, default))).Fields);
+        share.IsPlatformGlobal = false;
+        Assert.Equal(TenantA, Body(await h.As<FormDefinitionsController, ActionResult<FormDefinitionDto>>(User(TenantA, superAdmin: true), c => c.Update(scoped.Id, share, default))).TenantId);
+        Assert.Equal(404, Status(await h.As<FormDefinitionsController, ActionResult<FormDefinitionDto>>(User(TenantB), c => c.GetById(scoped.Id, default))));
+
+        // The platform scope already holds the key "shared".
+        var sameKey = await h.CreateFormAsync(TenantA, "shared");
+        var clash = new UpdateFormDefinitionRequest { Title = "Shared", IsPlatformGlobal = true };
+        Assert.Equal(409, Status(await h.As<FormDefinitionsController, ActionResult<FormDefinitionDto>>(User(TenantA, superAdmin: true), c => c.Update(sameKey.Id, clash, default))));
     }
 
     [Fact]

@@ -107,11 +107,12 @@ public sealed class ModuleHarness : IAsyncDisposable
             Actions = actions.ToList(),
         }, default)));
 
-    public async Task<FormSubmissionDto> CreateSubmissionAsync(Guid tenant, Guid formId, Dictionary<string, string>? values = null) =>
+    public async Task<FormSubmissionDto> CreateSubmissionAsync(Guid tenant, Guid formId, Dictionary<string, string>? values = null, string? metadataJson = null) =>
         Body(await As<FormSubmissionsController, ActionResult<FormSubmissionDto>>(User(tenant), c => c.Create(new CreateFormSubmissionRequest
         {
             FormDefinitionId = formId,
             Values = values ?? new() { ["name"] = "Ada", ["email"] = "ada@example.test" },
+            MetadataJson = metadataJson,
         }, default)));
 
     public Task<ActionResult<FormSubmissionDto>> SubmitAsync(Guid tenant, Guid submissionId) =>

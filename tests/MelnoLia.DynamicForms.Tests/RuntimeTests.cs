@@ -53,6 +53,13 @@ public sealed class RuntimeTests
         Assert.Equal(new[] { "trigger", "retry", "retry" }, rows.Select(r => r.Source));
         Assert.Equal(FormActionExecutionStatus.Succeeded, rows[2].Status);
         Assert.All(rows, r => Assert.Equal(form.Actions[0].Id, r.FormActionId));
+
+        // The older superseded failures above do not fill a batch of one: a new failure is retried.
+        h.Upstream.Respond = _ => FakeUpstream.Json(503, "busy");
+        var second = await h.CreateSubmissionAsync(TenantA, form.Id);
+        await h.SubmitAsync(TenantA, second.Id);
+        Assert.Equal(1, await reconciler.RunOnceAsync(new FormActionRuntimeOptions { MaxAttempts = 3, BatchSize = 1 }, default));
+        Assert.Equal(2, (await h.ExecutionsAsync(TenantA, second.Id)).Count);
     }
 
     [Fact]
