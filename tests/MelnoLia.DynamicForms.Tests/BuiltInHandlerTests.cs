@@ -93,8 +93,9 @@ public sealed class BuiltInHandlerTests
         var (request, body) = Assert.Single(h.Upstream.Received);
         Assert.Equal("/api/admin/passport/domains", request.RequestUri!.AbsolutePath);
         Assert.Equal("ada.example.test", JsonDocument.Parse(body).RootElement.GetProperty("hostname").GetString());
-        Assert.Contains("dom-7", await MetadataAsync(h, row.SubmissionId));
-        Assert.Contains("\"n\":5", await MetadataAsync(h, row.SubmissionId));
+        var metadata = await MetadataAsync(h, row.SubmissionId);
+        Assert.Contains("dom-7", metadata);
+        Assert.Contains("\"n\":5", metadata);
 
         var empty = await RunAsync(h, "provision-domain", """{"HostnameTemplate":"{{missing}}","DisplayNameTemplate":"x"}""");
         Assert.Equal("invalid-config", empty.ErrorCode);
@@ -113,8 +114,9 @@ public sealed class BuiltInHandlerTests
         Assert.Equal("/api/admin/passport/sso-clients", h.Upstream.Received.Single().Request.RequestUri!.AbsolutePath);
         Assert.DoesNotContain("shh", row.OutputJson);
         Assert.Contains("\"secret_issued\":true", row.OutputJson);
-        Assert.Contains("shh", await MetadataAsync(h, row.SubmissionId));
-        Assert.Contains("\"n\":5", await MetadataAsync(h, row.SubmissionId));
+        var metadata = await MetadataAsync(h, row.SubmissionId);
+        Assert.Contains("shh", metadata);
+        Assert.Contains("\"n\":5", metadata);
     }
 
     [Fact]
